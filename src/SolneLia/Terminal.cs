@@ -272,7 +272,7 @@ namespace SolneLia
         {
             foreach (JObject f in getTerminals()["_embedded"]["terminals"])
             {
-                Console.WriteLine(f["terminalId"].ToString() + "=" + terminalId + " is " + f["terminalId"].Equals(terminalId) .ToString());
+                Console.WriteLine(f["terminalId"].ToString() + "=" + terminalId + " is " + f["terminalId"].ToString().Equals(terminalId) .ToString());
                 if (f["terminalId"].ToString().Equals(terminalId))
                 {
                     return f;
