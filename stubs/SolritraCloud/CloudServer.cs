@@ -165,7 +165,7 @@ namespace SolritraCloud
                 var list = new JArray(terminals.Select(id => new JObject
                 {
                     { "terminalId", id },
-                    { "terminalStatus", Of(id).Any(x => !Finished.Contains((string)x["transactionStatus"])) ? "BUSY" : "READY" },
+                    { "terminalStatus", Busy(id) ? "BUSY" : "READY" },
                     { "_links", Link(site + "/terminals/" + id) }
                 }));
                 Reply(ctx, 200, new JObject { { "_embedded", new JObject { { "terminals", list } } } });
@@ -188,7 +188,7 @@ namespace SolritraCloud
                     Reply(ctx, 400, Error("INVALID_REQUEST", "Unknown transaction type or amount not above 0"));
                     return;
                 }
-                if (Of(terminal).Any(x => !Finished.Contains((string)x["transactionStatus"])))
+                if (Busy(terminal))
                 {
                     Reply(ctx, 409, Error("TERMINAL_BUSY", "The terminal is processing another transaction"));
                     return;
@@ -262,6 +262,11 @@ namespace SolritraCloud
         IEnumerable<JObject> Of(string terminal)
         {
             return transactions.Where(x => (string)x["terminalId"] == terminal);
+        }
+
+        bool Busy(string terminal)
+        {
+            return Of(terminal).Any(x => !Finished.Contains((string)x["transactionStatus"]));
         }
 
         static string NewToken()
