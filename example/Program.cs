@@ -1,4 +1,4 @@
-// Example caller of SolneLia: signs in, starts a sale on a terminal, follows it and prints the receipt.
+// Example caller of SolneLia: signs in, starts a sale on a terminal, follows it to its end and prints the receipt of a successful one.
 // dotnet run --project example -- http://127.0.0.1:5080 T-100 1215 USD
 using System;
 using System.Net.Http;
@@ -26,14 +26,19 @@ namespace Example
             var transaction = (JObject)api.CreateTransaction(int.Parse(args[2]), args[3], "Sale");
             Console.WriteLine("Transaction: " + transaction);
             string id = (string)transaction["transactionid"];
+            // the final states of a transaction; only a successful sale has a receipt
+            string[] finished = { "SUCCESS", "FAILED", "TIMEDOUT", "CANCELLED" };
             object status;
-            while ((status = api.CheckStatus(id)).ToString() != "SUCCESS")
+            while (Array.IndexOf(finished, (status = api.CheckStatus(id)).ToString()) < 0)
             {
                 Console.WriteLine("Status: " + status);
                 Thread.Sleep(500);
             }
             Console.WriteLine("Status: " + status);
-            Console.WriteLine("Receipt: " + api.printReceiptPOS(id));
+            if (status.ToString() == "SUCCESS")
+            {
+                Console.WriteLine("Receipt: " + api.printReceiptPOS(id));
+            }
         }
     }
 }

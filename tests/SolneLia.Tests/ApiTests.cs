@@ -4,6 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading.Tasks;
 using System.Web;
 using Newtonsoft.Json.Linq;
@@ -16,7 +17,7 @@ using Xunit;
 namespace SolneLia.Tests
 {
     /// <summary>
-    /// one test per job of Api, each against a new stand-in SOLRITRA cloud on a free port of 127.0.0.1
+    /// one test per job of Api and one for the example program, each against a new stand-in SOLRITRA cloud on a free port of 127.0.0.1
     /// </summary>
     public sealed class ApiTests : IDisposable
     {
@@ -147,6 +148,22 @@ namespace SolneLia.Tests
             string id = Sale();
             api.CancelTransaction(id);
             Assert.Equal("CANCELLED", api.CheckStatus(id).ToString());
+        }
+
+        [Fact]
+        public void ExampleEndsWhenItsSaleIsCancelled()
+        {
+            SignIn();
+            api.SetActiveTerminal("T-100");
+            MethodInfo main = Type.GetType("Example.Program, Example").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+            Task example = Task.Run(() => main.Invoke(null, new object[] { new[] { site, "T-100", "1215", "USD" } }));
+            JToken sale = null;
+            while (sale == null && !example.IsCompleted)
+            {
+                sale = ((JObject)api.GetTransactions())["_embedded"]["transactions"].FirstOrDefault();
+            }
+            api.CancelTransaction((string)sale["transactionId"]);
+            Assert.True(example.Wait(5000));
         }
 
         [Fact]
