@@ -302,7 +302,7 @@ namespace SolneLia
                 throw(new Exception(Utility.ERROR_NO_TRANSACTIONID));
             }
             t.jTerm = ActiveTerminal;
-            JObject retVal = (JObject)t.TransactionStatus(transactionid);
+            JObject retVal = t.TransactionStatus(transactionid);
             if (retVal["error"] != null)
             {   
                 throw (new Exception(retVal["error"].ToString()));

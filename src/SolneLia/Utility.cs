@@ -74,7 +74,7 @@ namespace SolneLia
                
                 request.ContentType = "application/x-www-form-urlencoded";
 
-                returnMessage = getjson_fromrequest((HttpWebRequest)writebody(request, "POST", "grant_type=authorization_code&code=" + code + "&client_id=" + _client_id + "&client_secret=" + _secret + "&scope=solritra/pos:read+solritra/pos:write&redirect_uri=" + _callbackurl));
+                returnMessage = getjson_fromrequest(writebody(request, "POST", "grant_type=authorization_code&code=" + code + "&client_id=" + _client_id + "&client_secret=" + _secret + "&scope=solritra/pos:read+solritra/pos:write&redirect_uri=" + _callbackurl));
                 return returnMessage;
             }
             catch (Exception e)
@@ -98,7 +98,7 @@ namespace SolneLia
 
                 request.Headers.Add("Authorization", "Basic " + System.Convert.ToBase64String(System.Text.Encoding.Default.GetBytes(_client_id + ":" + _secret)));
 
-                returnMessage = getjson_fromrequest((HttpWebRequest)writebody(request, "POST", "grant_type=refresh_token&refresh_token=" + _refresh_token));
+                returnMessage = getjson_fromrequest(writebody(request, "POST", "grant_type=refresh_token&refresh_token=" + _refresh_token));
                 return returnMessage;
             }
             catch (Exception e)
