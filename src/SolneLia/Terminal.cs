@@ -25,8 +25,7 @@ namespace SolneLia
         internal JObject getTerminals()
         {
             //*TERMINAL
-            string retVal = "";
-            retVal = Utility.callserver("GET", "terminal","");
+            string retVal = Utility.callserver("GET", "terminal","");
             jTerm = JObject.Parse(retVal);
             return jTerm;
         }
@@ -66,14 +65,13 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            string retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
             JObject ret = new JObject();
             ret.Add("amount", amount);
             ret.Add("currency", currency);
             ret.Add("transactionType", transactionType);
             ret.Add("amountCashback", amountCashBack);
-            retVal = Utility.callserver("POST", resource + "/transaction", ret.ToString());
+            string retVal = Utility.callserver("POST", resource + "/transaction", ret.ToString());
             Console.WriteLine(resource + "/transaction");
             Console.WriteLine(ret.ToString());
             return JObject.Parse(retVal);
@@ -91,9 +89,8 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            string retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
-            retVal = Utility.callserver("DELETE", resource + "/transaction/" + transactionid, "");
+            Utility.callserver("DELETE", resource + "/transaction/" + transactionid, "");
             Console.WriteLine(resource + "/transaction/" + transactionid);
             ///,{"success":true}
             return new JObject { {"success",true} };
@@ -128,9 +125,8 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            String retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
-            retVal = Utility.callserver("GET", resource + "/transaction/?transactionStatus=" + status, "");
+            string retVal = Utility.callserver("GET", resource + "/transaction/?transactionStatus=" + status, "");
             Console.WriteLine(resource + "/transaction/?transactionStatus=" + status);
             return JObject.Parse(retVal);
 
@@ -153,9 +149,8 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            String retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
-            retVal = Utility.callserver("GET", resource + "/transaction/?transactionType=" + type, "");
+            string retVal = Utility.callserver("GET", resource + "/transaction/?transactionType=" + type, "");
             Console.WriteLine(resource + "/transaction/?transactionType=" + type);
             return JObject.Parse(retVal);
         }
@@ -169,9 +164,8 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            String retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
-            retVal = Utility.callserver("GET", resource + "/transaction/", "");
+            string retVal = Utility.callserver("GET", resource + "/transaction/", "");
             Console.WriteLine(resource + "/transaction/");
             return JObject.Parse(retVal);
         }
@@ -189,9 +183,8 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            String retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
-            retVal = Utility.callserver("GET", resource + "/transaction/" + id, "");
+            string retVal = Utility.callserver("GET", resource + "/transaction/" + id, "");
             Console.WriteLine(resource + "/transaction/" + id);
             return JObject.Parse(retVal);
         }
@@ -220,9 +213,8 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            String retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
-            retVal = Utility.callserver("GET", resource + "/transaction/" + transactionid, "");
+            string retVal = Utility.callserver("GET", resource + "/transaction/" + transactionid, "");
             Console.WriteLine(resource + "/transaction/" + transactionid);
             return JObject.Parse(retVal);
         }
@@ -238,9 +230,8 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            String retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
-            retVal = Utility.callserver("POST", resource + "/report/" + type, "");
+            Utility.callserver("POST", resource + "/report/" + type, "");
             Console.WriteLine(resource + "/report/" + type);
             return new JObject {{ "success", true } };
         }
@@ -256,10 +247,9 @@ namespace SolneLia
         {
             if (jTerm == null)
                 throw (new Exception(Utility.ERROR_NO_ACTIVE_TERMINAL));
-            String retVal = "";
             string resource = (jTerm["_links"]["self"]["href"]).ToString();
             resource = resource + "/transaction/" + transactionid + "/ticket";
-            retVal = Utility.callserver("GET", resource, "");
+            string retVal = Utility.callserver("GET", resource, "");
             Console.WriteLine(resource);
             return (JObject.Parse(retVal));
         }

@@ -236,8 +236,7 @@ namespace SolneLia
             try
             {
                
-                DateTime cToday;
-                cToday = DateTime.Now;
+                DateTime cToday = DateTime.Now;
                 var file = File.Open(RuntimeEnvironment.GetRuntimeDirectory() + "\\" + cToday.Month + "_" + cToday.Year + "_logfile.txt", FileMode.Append, FileAccess.Write);
 
                 file.Write(System.Text.Encoding.UTF8.GetBytes(cToday + "\t" + source + "\t" + message + "\r\n"), 0, System.Text.Encoding.UTF8.GetBytes(cToday + "\t" + source + "\t" + message + "\r\n").Length);
